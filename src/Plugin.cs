@@ -20,7 +20,7 @@ namespace DefenseDroneMod
         /// </summary>
         void Awake()
         {
-            Logger.LogInfo("Defense Drone loaded. F8 = dump drone state");
+            Logger.LogInfo("Defense Drone loaded. F8 = dump drone state, F9/F10/F11 = spawn Stun/Heal/Defense Drone");
             Registrar.Prefer  = Config.Bind("General", "SourceDroneName", "Torque", "Часть имени ванильного дрона, который копируется (Zero Gravity, Feather, Indestructible, Battery, Torque...). Пусто = авто.").Value;
             Registrar.PriceMin = Config.Bind("Shop", "PriceMin", 40000f, "Минимальная цена Stun Drone в магазине, $").Value;
             Registrar.PriceMax = Config.Bind("Shop", "PriceMax", 75000f, "Максимальная цена Stun Drone в магазине, $").Value;
@@ -54,6 +54,9 @@ namespace DefenseDroneMod
             if (Input.GetKeyDown(KeyCode.F8))
                 foreach (var d in UnityEngine.Object.FindObjectsByType<StunDroneLogic>(FindObjectsSortMode.None))
                     d.DumpState(Logger);
+            if (Input.GetKeyDown(KeyCode.F9)) SpawnDrone("Stun Drone");
+            if (Input.GetKeyDown(KeyCode.F10)) SpawnDrone("Heal Drone");
+            if (Input.GetKeyDown(KeyCode.F11)) SpawnDrone("Defense Drone");
 
             // Registration is retried every 2 seconds until Registrar.Done or until
             // Registrar.Tries reaches 300. If each attempt counts once, that is about 600 seconds,
@@ -81,7 +84,7 @@ namespace DefenseDroneMod
             }
         }
 
-        bool dumped = true;
+        bool dumped;
 
         void SpawnDrone(string itemName)
         {

@@ -19,12 +19,8 @@ namespace DefenseDroneMod
         private const BindingFlags BF = BindingFlags.Public | BindingFlags.NonPublic |
                                         BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly;
         public static int Tries;
-        /// <summary>
-        /// Stun and Heal start as done, so TryRegister only attempts the Defense Drone unless these
-        /// flags are reset.
-        /// </summary>
-        private static bool StunDone = true;
-        private static bool HealDone = true;
+        private static bool StunDone;
+        private static bool HealDone;
         private static bool DefDone;
         private static string lastMsg;
 
