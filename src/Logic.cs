@@ -72,6 +72,7 @@ namespace DefenseDroneMod
             // foreach throws InvalidOperationException.
             List<int> dead = new List<int>();
             bool localAlive = false;
+            bool seen = false;
             foreach (KeyValuePair<int, float> kv in protectedUntil)
                 if (kv.Value < now) dead.Add(kv.Key);
             for (int i = 0; i < dead.Count; i++) protectedUntil.Remove(dead[i]);
@@ -84,11 +85,12 @@ namespace DefenseDroneMod
                 PlayerAvatar p = all[i];
                 if (p == null) continue;
                 if (!protectedUntil.ContainsKey(p.GetInstanceID())) continue;
+                seen = true;
                 if (IsLocalAvatar(p)) { localAlive = true; break; }
             }
-            if (!localAlive && protectedUntil.Count > 0)
+            if (!localAlive && !seen && protectedUntil.Count > 0)
             {
-                // fallback: trust that targeted players shown in UI belong to us
+                // fallback: no protected player is in the scene to check, so trust the entries
                 localAlive = true;
             }
             return localAlive;

@@ -222,6 +222,10 @@ namespace DefenseDroneMod
                 log.LogInfo("[Register] source item: " + GetS(srcItem, "itemName")
                     + "  candidates: " + diag);
 
+                // Checked before any clone is made, so a retry without REPOLib leaves nothing behind.
+                Type itemsType = FindType("REPOLib.Modules.Items");
+                if (itemsType == null) { Say(log, "REPOLib not found (is REPOLib installed?)"); return false; }
+
                 GameObject holder = new GameObject(NewAsset + " Prefabs");
                 // The clone is parented under an inactive holder, so it stays inactive in the
                 // hierarchy and its components do not run Awake.
@@ -312,9 +316,6 @@ namespace DefenseDroneMod
                     foreach (FieldInfo fi in mb.GetType().GetFields(BF))
                         if (fi.FieldType.Name == "Item") fi.SetValue(mb, newItem);
                 }
-
-                Type itemsType = FindType("REPOLib.Modules.Items");
-                if (itemsType == null) { Say(log, "REPOLib not found (is REPOLib installed?)"); return false; }
 
                 // Only the prefab root is checked; a missing component there counts as a hard
                 // failure rather than a retry.

@@ -198,6 +198,17 @@ namespace DefenseDroneMod.Tests
             Assert.Equal(Color.white, skin.GetColor("_Color"));
             w.Run("hurt 20");
             Assert.Equal(75, w.Player.playerHealth.health);
+
+            // Shielding another player leaves the local HUD as it is.
+            GameObject other = new GameObject("Other Player");
+            PlayerAvatar mate = other.AddComponent<PlayerAvatar>();
+            mate.playerHealth = other.AddComponent<PlayerHealth>();
+            other.AddComponent<Photon.Pun.PhotonView>();
+            w.Run("move player 0 0 -30");
+            w.Run("use");
+            w.Run("wait 0.2");
+            Assert.True(mate.GetComponentInChildren<Light>().enabled);
+            Assert.Equal(hudColor, w.Health.color);
         }
 
         [Theory]
