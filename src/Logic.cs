@@ -269,8 +269,8 @@ namespace DefenseDroneMod
             hudApplied = true;
             Color tint = new Color(0.14f, 0.66f, 1f, 1f);
             RectTransform healthRoot = FindHealthRoot();
-            bool first = false;
-            bool secondStarted = false;
+            bool hasBounds = false;
+            bool maxOnly = false;
             float left = 0f, right = 0f, top = 0f, bottom = 0f;
             Vector3[] corners = new Vector3[4];
 
@@ -304,10 +304,10 @@ namespace DefenseDroneMod
                 // Once a HealthMax graphic is found, only HealthMax graphics
                 // define the bounds.
                 bool isMax = IsInsideNamed(g.transform, "HealthMax");
-                if (!isMax && secondStarted) continue;
+                if (!isMax && maxOnly) continue;
                 // The first HealthMax graphic discards the bounds gathered so far and restarts
                 // them from HealthMax graphics alone.
-                if (isMax && !secondStarted) { first = false; secondStarted = true; }
+                if (isMax && !maxOnly) { hasBounds = false; maxOnly = true; }
 
                 RectTransform rt = g.rectTransform;
                 if (rt == null) continue;
@@ -329,10 +329,10 @@ namespace DefenseDroneMod
                 float b = Mathf.Min(mn.y, mx.y), t = Mathf.Max(mn.y, mx.y);
                 if (r - l < 0.01f || t - b < 0.01f) continue;
 
-                if (!first)
+                if (!hasBounds)
                 {
                     left = l; right = r; bottom = b; top = t;
-                    first = true;
+                    hasBounds = true;
                 }
                 else
                 {
@@ -347,7 +347,7 @@ namespace DefenseDroneMod
 
             // With right=120, bottom=-10, top=10 and the default offsets, the badge goes to (128,
             // 0). With no bounds at all, it falls back to (8, 0) from the health root's center.
-            Vector2 iconPos = first
+            Vector2 iconPos = hasBounds
                 ? new Vector2(right + ShieldOffsetX, (bottom + top) * 0.5f + ShieldOffsetY)
                 : new Vector2(ShieldOffsetX, ShieldOffsetY);
             // With ShieldScale 0.7 the badge is 64 * 0.7 = 44.8 units square.
