@@ -71,7 +71,7 @@ namespace DefenseDroneMod
             // Expired keys are collected first because removing from a Dictionary inside its own
             // foreach throws InvalidOperationException.
             List<int> dead = new List<int>();
-            bool localAlive = false;
+            bool localProtected = false;
             bool seen = false;
             foreach (KeyValuePair<int, float> kv in protectedUntil)
                 if (kv.Value < now) dead.Add(kv.Key);
@@ -86,14 +86,14 @@ namespace DefenseDroneMod
                 if (p == null) continue;
                 if (!protectedUntil.ContainsKey(p.GetInstanceID())) continue;
                 seen = true;
-                if (IsLocalAvatar(p)) { localAlive = true; break; }
+                if (IsLocalAvatar(p)) { localProtected = true; break; }
             }
-            if (!localAlive && !seen && protectedUntil.Count > 0)
+            if (!localProtected && !seen && protectedUntil.Count > 0)
             {
                 // fallback: no protected player is in the scene to check, so trust the entries
-                localAlive = true;
+                localProtected = true;
             }
-            return localAlive;
+            return localProtected;
         }
 
         /// <summary>
@@ -148,13 +148,13 @@ namespace DefenseDroneMod
             catch { }
 
             // Fallback: fully transparent texture.
-            Texture2D t2 = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+            Texture2D blank = new Texture2D(32, 32, TextureFormat.RGBA32, false);
             Color transparent = new Color(0f, 0f, 0f, 0f);
             for (int y = 0; y < 32; y++)
                 for (int x = 0; x < 32; x++)
-                    t2.SetPixel(x, y, transparent);
-            t2.Apply();
-            shieldTex = t2;
+                    blank.SetPixel(x, y, transparent);
+            blank.Apply();
+            shieldTex = blank;
             return shieldTex;
         }
 

@@ -90,15 +90,15 @@ namespace DefenseDroneMod
         {
             var sm = StatsManager.instance;
             if (sm == null) { Logger.LogWarning("StatsManager not ready"); return; }
-            Item i = null;
+            Item item = null;
             foreach (var x in sm.itemDictionary.Values)
-                if (x != null && x.itemName == itemName) { i = x; break; }
-            if (i == null) { Logger.LogWarning(itemName + " is not registered yet (wait for the log line DONE)"); return; }
+                if (x != null && x.itemName == itemName) { item = x; break; }
+            if (item == null) { Logger.LogWarning(itemName + " is not registered yet (wait for the log line DONE)"); return; }
             var modules = Registrar.FindType("REPOLib.Modules.Items");
             if (modules == null) { Logger.LogWarning("REPOLib not found"); return; }
             var cam = Camera.main;
             var pos = cam != null ? cam.transform.position + cam.transform.forward * 2f : Vector3.up;
-            var r = modules.GetMethod("SpawnItem").Invoke(null, new object[] { i, pos, Quaternion.identity });
+            var r = modules.GetMethod("SpawnItem").Invoke(null, new object[] { item, pos, Quaternion.identity });
             if (r == null) Logger.LogWarning("SpawnItem returned null (are you the host? see REPOLib lines in the log)");
             else Logger.LogInfo(itemName + " spawned");
         }
